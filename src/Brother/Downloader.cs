@@ -29,7 +29,7 @@ namespace LorvoFen
         {
             string fileName = Server.MapPath("~/" + filePath);
             FileInfo fi = new FileInfo(fileName);
-            if (fi.Exists)
+            if (fi.Exists && fi.FullName.StartsWith(Request.PhysicalApplicationPath))
             {
 
                 Response.Clear();

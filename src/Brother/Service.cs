@@ -19,7 +19,12 @@ namespace LorvoFen
         [WebMethod]
         public string GetFileContent(string filePath) 
         {
-            StreamReader reader = new StreamReader(Server.MapPath("~/App_Data/" + filePath));
+            string fileName = Path.GetFullPath(Server.MapPath("~/App_Data/" + filePath));
+            if (!fileName.StartsWith(Server.MapPath("~/App_Data/")))
+            {
+                throw new FileNotFoundException("The file is not under App_Data.", filePath);
+            }
+            StreamReader reader = new StreamReader(fileName);
             string fileData = reader.ReadToEnd();
             return fileData;
         }
