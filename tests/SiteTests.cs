@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
@@ -55,6 +56,8 @@ namespace LorvoFen.Tests
             XElement data = XElement.Parse((await Call("GetServiceResponse", "parameters=" + Uri.EscapeDataString("?ACTION=LIST&PROMOF=P1003&PROMOT=P1003"))).Trim());
             Assert.Equal("S", (string)data.Element("RESULT"));
             Assert.Equal(new[] { "P1003" }, data.Descendants("promo-id").Select(id => id.Value));
+            // Without its '?' the query is a path the service doesn't answer on: a fault, not an empty string.
+            Assert.Equal(HttpStatusCode.InternalServerError, (await http.GetAsync("Service.asmx/GetServiceResponse?parameters=ACTION%3DLIST")).StatusCode);
         }
 
         [Fact]

@@ -99,6 +99,7 @@ namespace LorvoFen
             }
             catch (System.Exception e)
             {
+                throw;
             }
             if (webResponse != null)
             {

@@ -1,6 +1,7 @@
 // Stand-in for the SAP promotion service that Excel.cs and Service.cs call; not the real service.
 // Listens on the port of the URL of its first argument, asks for the user and password of the
-// other two (Basic), and answers with the promos of promos.xml that match the request's filters.
+// other two (Basic), and answers on that URL's path with the promos of promos.xml that match the
+// request's filters.
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -39,7 +40,11 @@ namespace SapService
                         }
                     }
                     string head = "401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"SAP\"", body = "";
-                    if (authorization == credentials)
+                    if (authorization == credentials && new Uri(url, target).AbsolutePath != url.AbsolutePath)
+                    {
+                        head = "404 Not Found";
+                    }
+                    else if (authorization == credentials)
                     {
                         head = "200 OK\r\nContent-Type: text/xml; charset=utf-8";
                         // A line break before and after the document, as the callers of the real service expect.
