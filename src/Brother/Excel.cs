@@ -43,7 +43,7 @@ namespace LorvoFen
                 StreamReader reader = new StreamReader(callResponse.GetResponseStream());
                 string readResult = reader.ReadToEnd();
                 callResponse.Close();
-                if (readResult.IndexOf("<?xml") > 0)
+                if (readResult.IndexOf("<?xml") >= 0)
                 {
                     using (StreamWriter outfile = new StreamWriter(Server.MapPath("~/Excel/Promos.xml")))
                     {

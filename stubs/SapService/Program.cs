@@ -47,8 +47,8 @@ namespace SapService
                     else if (authorization == credentials)
                     {
                         head = "200 OK\r\nContent-Type: text/xml; charset=utf-8";
-                        // A line break before and after the document, as the callers of the real service expect.
-                        body = "\n<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Answer(promos, HttpUtility.ParseQueryString(new Uri(url, target).Query)) + "\n";
+                        // A line break after the document, as Excel.cs drops the answer's last character.
+                        body = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Answer(promos, HttpUtility.ParseQueryString(new Uri(url, target).Query)) + "\n";
                     }
                     byte[] content = Encoding.UTF8.GetBytes(body);
                     byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + head + "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
