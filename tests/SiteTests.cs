@@ -23,6 +23,12 @@ namespace LorvoFen.Tests
             return XElement.Parse(await http.GetStringAsync("Service.asmx/" + method + "?" + query)).Value;
         }
 
+        private async Task<string[]> Rows(string query)
+        {
+            string sheet = await http.GetStringAsync("Excel.aspx?" + query);
+            return Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value).ToArray();
+        }
+
         [Fact]
         public async Task DownloaderSendsTheFileWithItsContentType()
         {
@@ -68,6 +74,7 @@ namespace LorvoFen.Tests
             Assert.Equal("filename=Promo_Data_" + DateTime.Now.ToString("MMddyyyy") + ".xls", response.Content.Headers.GetValues("Content-Disposition").Single());
             string sheet = await response.Content.ReadAsStringAsync();
             Assert.Equal(new[] { "P1002", "P1005" }, Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { "P1004" }, await Rows("action=LIST&accountId=AT%26T"));
         }
 
         [Fact]
