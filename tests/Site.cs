@@ -13,7 +13,7 @@ namespace LorvoFen.Tests
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         public static readonly string TestFile = Path.Combine(Root, "src/Brother/App_Data/test.pdf");
-        public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8085/"), Timeout = TimeSpan.FromMinutes(2) };
+        public readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri("http://127.0.0.1:8085/"), Timeout = TimeSpan.FromMinutes(2) };
         private readonly Process start = Process.Start("bash", Path.Combine(Root, "start.sh"));
 
         public Site()

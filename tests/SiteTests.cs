@@ -75,6 +75,10 @@ namespace LorvoFen.Tests
             string sheet = await response.Content.ReadAsStringAsync();
             Assert.Equal(new[] { "P1002", "P1005" }, Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value));
             Assert.Equal(new[] { "P1004" }, await Rows("action=LIST&accountId=AT%26T"));
+            // Exports at the same time each get their own promos.
+            string[] ids = Enumerable.Range(0, 10).Select(i => "P100" + (i % 5 + 1)).ToArray();
+            string[][] rows = await Task.WhenAll(ids.Select(id => Rows("action=LIST&promoFrom=" + id + "&promoTo=" + id)));
+            Assert.Equal(ids.Select(id => new[] { id }), rows);
         }
 
         [Fact]

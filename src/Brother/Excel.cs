@@ -27,6 +27,7 @@ namespace LorvoFen
             String userName = WebConfigurationManager.AppSettings["sapserveruserid"];
             String passWord = Decode(WebConfigurationManager.AppSettings["sapserverpwd"]);
             String saServiceMode = WebConfigurationManager.AppSettings["sapservicemode"];
+            String promosFile = Server.MapPath("~/Excel/Promos" + Guid.NewGuid().ToString("N") + ".xml");
             String parameters = "?ACTION=" + HttpUtility.UrlEncode(Request.Params["action"]) + "&ACCOUNTID=" + HttpUtility.UrlEncode(Request.Params["accountId"]) + "&USERID=" + HttpUtility.UrlEncode(Request.Params["userId"]) + "&STATUS=" + HttpUtility.UrlEncode(Request.Params["promoStatus"]) + "&PROMOF=" + HttpUtility.UrlEncode(Request.Params["promoFrom"]) + "&PROMOT=" + HttpUtility.UrlEncode(Request.Params["promoTo"]) + "&DATEF=" + HttpUtility.UrlEncode(Request.Params["dateFrom"]) + "&DATET=" + HttpUtility.UrlEncode(Request.Params["dateTo"]) + "&PRODUCTF=" + HttpUtility.UrlEncode(Request.Params["productFrom"]) + "&PRODUCTT=" + HttpUtility.UrlEncode(Request.Params["productTo"]) + "&PARTF=" + HttpUtility.UrlEncode(Request.Params["accountNumFrom"]) + "&PARTT=" + HttpUtility.UrlEncode(Request.Params["accountNumTo"]) + "&MYPROMOS=" + HttpUtility.UrlEncode(Request.Params["myPromos"]);
 
             Uri uri = new Uri(serviceURL + parameters);
@@ -45,7 +46,7 @@ namespace LorvoFen
                 callResponse.Close();
                 if (readResult.IndexOf("<?xml") >= 0)
                 {
-                    using (StreamWriter outfile = new StreamWriter(Server.MapPath("~/Excel/Promos.xml")))
+                    using (StreamWriter outfile = new StreamWriter(promosFile))
                     {
                         outfile.Write(readResult.Substring(readResult.IndexOf("<?xml"), readResult.Length - 1 - readResult.IndexOf("<?xml")));
                     }
@@ -56,12 +57,12 @@ namespace LorvoFen
                 }
             }
             // STEP 1 -  Check that the file has been created
-            string fileName = Server.MapPath("~/Excel/Promos.xml");
+            string fileName = promosFile;
             FileInfo fi = new FileInfo(fileName);
             if (fi.Exists)
             {
                 /* we are doing this only after we can ensure the output file is generated*/
-                string file1Name = MapPath("~/Excel/Promos.xml");
+                string file1Name = promosFile;
                 string file2Name = MapPath("Excel.xsl");
 
                 // STEP 2 -  Load the output from above to XMLpath
@@ -73,6 +74,7 @@ namespace LorvoFen
                 {
                     doc = new XPathDocument(xmlReader);
                 }
+                File.Delete(file1Name);
                 // STEP 3 -  transform it with the XSL
                 XslCompiledTransform xt = new XslCompiledTransform();
                 XsltArgumentList xslarg = new XsltArgumentList();
