@@ -23,10 +23,14 @@ namespace LorvoFen.Tests
             return XElement.Parse(await http.GetStringAsync("Service.asmx/" + method + "?" + query)).Value;
         }
 
+        private static string[] PromoIds(string sheet)
+        {
+            return Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value).ToArray();
+        }
+
         private async Task<string[]> Rows(string query)
         {
-            string sheet = await http.GetStringAsync("Excel.aspx?" + query);
-            return Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value).ToArray();
+            return PromoIds(await http.GetStringAsync("Excel.aspx?" + query));
         }
 
         [Fact]
@@ -73,7 +77,7 @@ namespace LorvoFen.Tests
             Assert.Equal("application/vnd.ms-excel", response.Content.Headers.ContentType.MediaType);
             Assert.Equal("filename=Promo_Data_" + DateTime.Now.ToString("MMddyyyy") + ".xls", response.Content.Headers.GetValues("Content-Disposition").Single());
             string sheet = await response.Content.ReadAsStringAsync();
-            Assert.Equal(new[] { "P1002", "P1005" }, Regex.Matches(sheet, @"<td>(P\d{4})</td>").Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { "P1002", "P1005" }, PromoIds(sheet));
             Assert.Equal(new[] { "P1004" }, await Rows("action=LIST&accountId=AT%26T"));
             // Exports at the same time each get their own promos.
             string[] ids = Enumerable.Range(0, 10).Select(i => "P100" + (i % 5 + 1)).ToArray();
