@@ -57,12 +57,10 @@ namespace LorvoFen
                 }
             }
             // STEP 1 -  Check that the file has been created
-            string fileName = promosFile;
-            FileInfo fi = new FileInfo(fileName);
+            FileInfo fi = new FileInfo(promosFile);
             if (fi.Exists)
             {
                 /* we are doing this only after we can ensure the output file is generated*/
-                string file1Name = promosFile;
                 string file2Name = MapPath("Excel.xsl");
 
                 // STEP 2 -  Load the output from above to XMLpath
@@ -70,11 +68,11 @@ namespace LorvoFen
                 readerSettings.DtdProcessing = DtdProcessing.Ignore;
                 readerSettings.XmlResolver = null;
                 XPathDocument doc;
-                using (XmlReader xmlReader = XmlReader.Create(file1Name, readerSettings))
+                using (XmlReader xmlReader = XmlReader.Create(promosFile, readerSettings))
                 {
                     doc = new XPathDocument(xmlReader);
                 }
-                File.Delete(file1Name);
+                File.Delete(promosFile);
                 // STEP 3 -  transform it with the XSL
                 XslCompiledTransform xt = new XslCompiledTransform();
                 XsltArgumentList xslarg = new XsltArgumentList();
