@@ -61,7 +61,7 @@ namespace LorvoFen
             if (fi.Exists)
             {
                 /* we are doing this only after we can ensure the output file is generated*/
-                string file2Name = MapPath("Excel.xsl");
+                string xslFileName = MapPath("Excel.xsl");
 
                 // STEP 2 -  Load the output from above to XMLpath
                 XmlReaderSettings readerSettings = new XmlReaderSettings();
@@ -89,7 +89,7 @@ namespace LorvoFen
                     XPathNodeIterator promolist = nav.Select("/DATA/promo-info/promo");
                     // STEP 4 -  Pass the new variable properties to XSL transform file
                     xslarg.AddParam("promolist", "", promolist);
-                    xt.Load(file2Name);
+                    xt.Load(xslFileName);
                     xt.Transform(doc, xslarg, Response.Output);
                     Response.End();
                 }
