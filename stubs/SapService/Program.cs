@@ -40,15 +40,16 @@ namespace SapService
                         }
                     }
                     string head = "401 Unauthorized\r\nWWW-Authenticate: Basic realm=\"SAP\"", body = "";
-                    if (authorization == credentials && new Uri(url, target).AbsolutePath != url.AbsolutePath)
+                    if (authorization == credentials)
                     {
+                        Uri requested = new Uri(url, target);
                         head = "404 Not Found";
-                    }
-                    else if (authorization == credentials)
-                    {
-                        head = "200 OK\r\nContent-Type: text/xml; charset=utf-8";
-                        // A line break after the document, as Excel.cs drops the answer's last character.
-                        body = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Answer(promos, HttpUtility.ParseQueryString(new Uri(url, target).Query)) + "\n";
+                        if (requested.AbsolutePath == url.AbsolutePath)
+                        {
+                            head = "200 OK\r\nContent-Type: text/xml; charset=utf-8";
+                            // A line break after the document, as Excel.cs drops the answer's last character.
+                            body = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Answer(promos, HttpUtility.ParseQueryString(requested.Query)) + "\n";
+                        }
                     }
                     byte[] content = Encoding.UTF8.GetBytes(body);
                     byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + head + "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\n\r\n");
